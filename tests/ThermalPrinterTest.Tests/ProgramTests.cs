@@ -93,6 +93,14 @@ public class ProgramTests
         Assert.True(left["3.50"] > left["TITLE"], "the price is right-aligned");
     }
 
+    [Fact]
+    public void PrintOffsetsItemsByTheJobStartX()
+    {
+        double plain = WordsLeft(Print(WriteJob(0)))["Coffee"];
+        double shifted = WordsLeft(Print(WriteJob(50)))["Coffee"];
+        Assert.True(shifted > plain + 20, $"Coffee at {shifted}, without a margin at {plain}");
+    }
+
     [Theory]
     [InlineData("print", "one", "job0.json", "Invalid printer index or JSON file path.")]
     [InlineData("print", "1", "missing.json", "Invalid printer index or JSON file path.")]

@@ -140,7 +140,7 @@ class Program
             {
                 using (Image img = Image.FromFile(data.ImagePath))
                 {
-                    DrawAlignedImage(e, img, data.StartX, currentY, data.ImageWidth, data.ImageHeight, GetTextAlign(data.Align), data.EndX - data.StartX);
+                    DrawAlignedImage(e, img, startX + data.StartX, currentY, data.ImageWidth, data.ImageHeight, GetTextAlign(data.Align), data.EndX - data.StartX);
 
                     if (data.IsNewLine)
                     {
@@ -153,7 +153,7 @@ class Program
             {
                 using (Font font = new Font("Arial", data.FontSize, GetFontStyle(data.FontWeight)))
                 {
-                    currentY = DrawAlignedText(e, data.Text, data.StartX, currentY, font, GetTextAlign(data.Align), data.EndX - data.StartX, data.LineSpacing);
+                    currentY = DrawAlignedText(e, data.Text, startX + data.StartX, currentY, font, GetTextAlign(data.Align), data.EndX - data.StartX, data.LineSpacing);
 
                     if (data.IsNewLine)
                     {
