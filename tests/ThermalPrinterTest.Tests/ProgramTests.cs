@@ -13,11 +13,16 @@ public class ProgramTests
 
     private static readonly string PdfDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
 
+    // The Receipt printer's number in `list`: 1 where it is the only printer.
+    private static readonly string Receipt = Regex.Match(RunProgram("list"), @"(\d+): Receipt").Groups[1].Value;
+
     private readonly string dir = Directory.CreateTempSubdirectory("receipt").FullName;
 
-    private static string Run(string file, params string[] args)
+    private static string Run(string file, params string[] args) => Run(new ProcessStartInfo(file), args);
+
+    private static string Run(ProcessStartInfo info, params string[] args)
     {
-        var info = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true };
+        info.RedirectStandardOutput = info.RedirectStandardError = true;
         foreach (var arg in args) info.ArgumentList.Add(arg);
         using var process = Process.Start(info)!;
         string output = process.StandardOutput.ReadToEnd();
@@ -48,7 +53,7 @@ public class ProgramTests
     private string Print(string job)
     {
         var before = Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf") : Array.Empty<string>();
-        Assert.Contains("Print job sent successfully.", RunProgram("print", "1", job));
+        Assert.Contains("Print job sent successfully.", RunProgram("print", Receipt, job));
         for (int i = 0; i < 120; i++)
         {
             Thread.Sleep(500);
@@ -73,7 +78,12 @@ public class ProgramTests
     [Fact]
     public void ListNumbersPrintersFromOne()
     {
-        Assert.Contains("1: Receipt", RunProgram("list"));
+        string output = RunProgram("list");
+        Assert.StartsWith("Available printers:\n1: ", output);
+        Assert.Contains(": Receipt\n", output);
+
+        var noCups = new ProcessStartInfo("mono") { Environment = { ["CUPS_SERVER"] = Path.Combine(dir, "no-cups.sock") } };
+        Assert.Equal("No printers found.", Run(noCups, Exe, "list").Trim());
     }
 
     [Fact]
