@@ -52,12 +52,13 @@ public class ProgramTests
     // Prints the job and returns the PDF that CUPS writes for it.
     private string Print(string job)
     {
-        var before = Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf") : Array.Empty<string>();
+        string[] Pdfs() => Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf") : Array.Empty<string>();
+        var before = Pdfs();
         Assert.Contains("Print job sent successfully.", RunProgram("print", Receipt, job));
         for (int i = 0; i < 120; i++)
         {
             Thread.Sleep(500);
-            var pdf = Directory.Exists(PdfDir) ? Directory.GetFiles(PdfDir, "*.pdf").Except(before).FirstOrDefault() : null;
+            var pdf = Pdfs().Except(before).FirstOrDefault();
             if (pdf != null && Run("pdftotext", pdf, "-").Contains("soon")) return pdf;
         }
         throw new TimeoutException("No PDF from the Receipt printer in " + PdfDir);
