@@ -65,8 +65,7 @@ class Program
             if (int.TryParse(args[1], out int printerIndex) &&
                 File.Exists(args[2]))
             {
-                string jsonFilePath = args[2];
-                PrintDocument(printerIndex, jsonFilePath);
+                PrintDocument(printerIndex, args[2]);
             }
             else
             {
@@ -117,7 +116,7 @@ class Program
 
         PrintDocument printDoc = new PrintDocument();
         printDoc.PrinterSettings.PrinterName = selectedPrinter;
-        printDoc.PrintPage += new PrintPageEventHandler(PrintDocument_PrintPage);
+        printDoc.PrintPage += PrintDocument_PrintPage;
 
         try
         {
